@@ -225,8 +225,8 @@ namespace TaskbarCreatures
             }
 
             // Each tick reports at most one event, and falling asleep or waking takes precedence.
-            // A rise is reported only when it lands at Nervous or above.
-            if (ev == BrainEvent.None && !Asleep && Mood > before && Mood >= Mood.Nervous)
+            // A rise is reported only when it lands at Strained or above.
+            if (ev == BrainEvent.None && !Asleep && Mood > before && Mood >= Mood.Strained)
             {
                 ev = BrainEvent.GotStressed;
             }

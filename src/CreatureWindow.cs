@@ -352,7 +352,7 @@ namespace TaskbarCreatures
             {
                 CreatureView view = ViewOf(i, now);
                 Painter.DrawCreature(g, layout.Art[i], view);
-                if (settings.ShowLabels)
+                if (settings.ShowLabels && !layout.LabelsDropped)
                     Painter.DrawLabel(g, layout.Labels[i], view, layout.Thickness, layout.Horizontal);
             }
             // Opacity stays at 255. All transparency comes from the per-pixel alpha of the

@@ -537,7 +537,7 @@ namespace TaskbarCreatures
                 return;
             }
             CreatureBrain b = brains[hit];
-            ShowBubble(hit, Phrases.Pick(Phrases.Lines(b.Kind, b.Mood, b.Asleep, b.IsStartled(Now))), true, double.PositiveInfinity);
+            ShowBubble(hit, Phrases.Pick(Phrases.Lines(b.Kind, b.Mood, b.Asleep, b.IsStartled(Now))), false, double.PositiveInfinity);
         }
 
         void EndPress()
@@ -728,7 +728,7 @@ namespace TaskbarCreatures
                 // Any launch failure becomes false, which lets the menu handler re-arm the focus
                 // hand-back.
                 psi.UseShellExecute = true;
-                Process.Start(psi);
+                using (Process.Start(psi)) { }
                 return true;
             }
             catch (Exception)

@@ -199,8 +199,12 @@ public class DesktopTests
         {
             string id = d.Strip();
             Rectangle r = d.Bounds(id);
-            d.Xdotool("mousemove " + (r.X + 24) + " " + (r.Y + 24) + " mousedown 1 sleep 0.3 mousemove " + (r.X - 76) + " " + (r.Y + 24)
-                + " sleep 0.3 mousemove " + (r.X - 216) + " " + (r.Y + 24) + " sleep 0.3 mouseup 1");
+            // The hover bubble shows that the pointer's messages reach the strip; the press is
+            // read before the pointer moves on.
+            d.Xdotool("mousemove " + (r.X + 24) + " " + (r.Y + 24));
+            Desktop.Until(() => d.Visible(Bubble) != null, "hover bubble");
+            d.Xdotool("mousedown 1 sleep 1 mousemove " + (r.X - 76) + " " + (r.Y + 24)
+                + " sleep 0.5 mousemove " + (r.X - 216) + " " + (r.Y + 24) + " sleep 0.5 mouseup 1");
             Desktop.Until(() => d.Bounds(id).X == r.X - 240, "strip moved by 240 px");
             Desktop.Until(() => File.ReadAllText(d.Ini).Contains("Offset=5"), "offset saved");
         }

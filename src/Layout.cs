@@ -66,15 +66,15 @@ namespace TaskbarCreatures
         {
             // First with labels as asked, then without them. If neither fits, the first attempt is
             // returned marked Blocked.
-            bool honest;
-            CreatureLayout l = ComputeOnce(bar, labels, offset, buttons, out honest);
-            if (honest)
+            bool fits;
+            CreatureLayout l = ComputeOnce(bar, labels, offset, buttons, out fits);
+            if (fits)
                 return l;
 
             if (labels)
             {
-                CreatureLayout l2 = ComputeOnce(bar, false, offset, buttons, out honest);
-                if (honest)
+                CreatureLayout l2 = ComputeOnce(bar, false, offset, buttons, out fits);
+                if (fits)
                 {
                     l2.LabelsDropped = true;
                     return l2;

@@ -149,7 +149,7 @@ namespace TaskbarCreatures
                 (uint)(Native.SWP_NOSIZE | Native.SWP_NOMOVE | Native.SWP_NOACTIVATE));
         }
 
-        private static Point PlaceWindow(Rectangle anchor, TaskbarInfo bar, int w, int h, float tail)  {
+        private static Point PlaceWindow(Rectangle anchor, TaskbarInfo bar, int w, int h, float gap)  {
             Rectangle scr = bar.Screen;
             int cx = anchor.X + anchor.Width / 2;
             int cy = anchor.Y + anchor.Height / 2;
@@ -159,19 +159,19 @@ namespace TaskbarCreatures
                 case TaskbarEdge.Top:
                     x = cx - w / 2;
                     // The window edge overlaps the bar by 40% of the gap: a gap of 8 gives 3 px.
-                    y = bar.Bounds.Bottom - (int)(tail * 0.4f);
+                    y = bar.Bounds.Bottom - (int)(gap * 0.4f);
                     break;
                 case TaskbarEdge.Left:
-                    x = bar.Bounds.Right - (int)(tail * 0.4f);
+                    x = bar.Bounds.Right - (int)(gap * 0.4f);
                     y = cy - h / 2;
                     break;
                 case TaskbarEdge.Right:
-                    x = bar.Bounds.Left - w + (int)(tail * 0.4f);
+                    x = bar.Bounds.Left - w + (int)(gap * 0.4f);
                     y = cy - h / 2;
                     break;
                 default:
                     x = cx - w / 2;
-                    y = bar.Bounds.Top - h + (int)(tail * 0.4f);
+                    y = bar.Bounds.Top - h + (int)(gap * 0.4f);
                     break;
             }
             // Keeps the window on the taskbar's screen. A window wider than the screen aligns to

@@ -146,7 +146,7 @@ namespace TaskbarCreatures
             // Reasserted on every call so that topmost windows raised since then, the taskbar
             // included, don't cover it.
             Native.SetWindowPos(Handle, Native.HWND_TOPMOST, 0, 0, 0, 0,
-                (uint)(Native.SWP_NOSIZE | Native.SWP_NOMOVE | Native.SWP_NOACTIVATE));
+                Native.SWP_NOSIZE | Native.SWP_NOMOVE | Native.SWP_NOACTIVATE);
         }
 
         private static Point PlaceWindow(Rectangle anchor, TaskbarInfo bar, int w, int h, float gap)  {

@@ -621,12 +621,10 @@ namespace TaskbarCreatures
             ToolStripMenuItem sleepMenu = new ToolStripMenuItem("잠드는 시간 (입력이 없을 때)");
             foreach (int minutes in SleepChoicesMinutes)
             {
-                // A per-iteration copy, so each click handler captures its own minutes value.
-                int m = minutes;
-                ToolStripMenuItem choice = new ToolStripMenuItem(m + "분");
+                ToolStripMenuItem choice = new ToolStripMenuItem(minutes + "분");
                 // An exact match on seconds. For example, 180 checks 3분.
-                choice.Checked = settings.SleepAfterSeconds == m * 60;
-                choice.Click += delegate { settings.SleepAfterSeconds = m * 60; settings.Save(); };
+                choice.Checked = settings.SleepAfterSeconds == minutes * 60;
+                choice.Click += delegate { settings.SleepAfterSeconds = minutes * 60; settings.Save(); };
                 sleepMenu.DropDownItems.Add(choice);
             }
             menu.Items.Add(sleepMenu);
